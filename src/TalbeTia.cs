@@ -46,8 +46,8 @@ namespace ObleZa.SilentHunter5
 		private class cMouseButtonEvent{
 			public MouseButtonEvent mbe;
 			/// <summary>
-			/// The delay is in seconds and is added to the current time on each poll that sees the
-			/// button down.
+			/// The delay is in seconds and is added to the current time by the poll that first sees
+			/// the button down.
 			/// </summary>
 			public float delay;
 			public bool isclick;
@@ -151,6 +151,7 @@ namespace ObleZa.SilentHunter5
 			        catch(Exception e)
 			        {
 				        Trace.WriteLine("Unable to acquire mouse");
+				        Destroy();
 				        throw e;
 			        }
 			        Trace.WriteLine("Mouse acquired");
@@ -234,14 +235,15 @@ namespace ObleZa.SilentHunter5
 								// DirectInput's button array puts left at index 0, right at index
 								// 1 and middle at index 2.
 								if(this.mouseButtons[1]>0){
+									// The deadline is set to now + delay by the poll that first sees
+									// the button down, so with delay 0.5 a non-click fires once the
+									// button has been held 0.5 s, and again 0.5 s after each firing
+									// while it stays held. With delay 0 and isclick false, it fires
+									// on every poll while the button is held.
+									if(mbe.delayset==false){
+										mbe.delaytime = DateTime.Now.AddSeconds(Convert.ToDouble(mbe.delay));
+									}
 									mbe.delayset=true;
-									// While the button is held, the deadline is pushed to now +
-									// delay on every poll, so it can only expire once the button
-									// is up or when delay is 0. With delay 0.5, the event fires
-									// about 0.5 s after release, whether or not it is a click.
-									// With delay 0 and isclick false, it fires on every poll while
-									// the button is held.
-									mbe.delaytime = DateTime.Now.AddSeconds(Convert.ToDouble(mbe.delay));
 									this.ermbdown=true; //right mouse button down
 								}
 								else{
@@ -272,8 +274,10 @@ namespace ObleZa.SilentHunter5
 						try{
 							if(mbe.mbe!=null){
 								if(this.mouseButtons[0]>0){
+									if(mbe.delayset==false){
+										mbe.delaytime = DateTime.Now.AddSeconds(Convert.ToDouble(mbe.delay));
+									}
 									mbe.delayset=true;
-									mbe.delaytime = DateTime.Now.AddSeconds(Convert.ToDouble(mbe.delay));
 									this.elmbdown = true; //left mouse button down
 								}
 								else{
@@ -305,8 +309,10 @@ namespace ObleZa.SilentHunter5
                             if (mbe.mbe != null)
                             {
 								if(this.mouseButtons[2]>0){
+									if(mbe.delayset==false){
+										mbe.delaytime = DateTime.Now.AddSeconds(Convert.ToDouble(mbe.delay));
+									}
 									mbe.delayset=true;
-									mbe.delaytime = DateTime.Now.AddSeconds(Convert.ToDouble(mbe.delay));
 									this.emmbdown = true; //middle mouse button down
 								}
 								else{
@@ -348,12 +354,10 @@ namespace ObleZa.SilentHunter5
 								if(mwe.oldmouseXYZ[2]!=mwe.mouseXYZ[2]){
 									try{									
 										bool incdir = false;
-										// The direction comes from the sign of the value held,
-										// which for an accumulating event is the running total
-										// rather than the latest step. For example, a total of 120
-										// followed by a step of -120 gives 0, so the event fires
-										// with false.
-										if(mwe.mouseXYZ[2]>0.0F){
+										// The direction comes from the change since the last pass,
+										// which for an accumulating event is the latest step
+										// rather than the sign of the running total.
+										if(mwe.mouseXYZ[2]>mwe.oldmouseXYZ[2]){
 											incdir = true;
 										}
 										//fire event passing in the direction
@@ -658,12 +662,14 @@ namespace ObleZa.SilentHunter5
 			this.sh5process=null;
 			this.rightmousebuttonevents.Clear();
 			this.leftmousebuttonevents.Clear();
+			this.middlemousebuttonevents.Clear();
+			this.mousewheelevents.Clear();
 		}
 		#endregion
 		#region PUBLIC DELEGATES SIGNATURE
 		/// <summary>
-		/// Button callbacks take no arguments. Wheel callbacks receive true when the value compared
-		/// is positive.
+		/// Button callbacks take no arguments. Wheel callbacks receive true when the wheel value
+		/// rose since the last pass.
 		/// </summary>
 		public delegate void MouseButtonEvent();
 		public delegate void MouseWheelEvent(bool increasedirection);

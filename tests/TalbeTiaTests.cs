@@ -210,10 +210,14 @@ namespace ObleZa.SilentHunter5
 			Assert.Equal(0, clicks);
 			Hand(1, 0, 0);
 			Assert.Equal(1, clicks);
+			int longPresses = 0;
+			mouse.SetLeftMouseButtonEvent(() => longPresses++, 0.3F, false, "long");
+			Hand(1, 0, 0, 0);
+			WaitFor(() => longPresses > 0);
 		}
 
 		[Fact]
-		public void AccumulatingWheelEventFiresWithTheSignOfItsTotal()
+		public void AccumulatingWheelEventFiresWithTheDirectionOfEachChange()
 		{
 			TalbeTia mouse = Attach();
 			ConcurrentQueue<bool> fired = new ConcurrentQueue<bool>();
@@ -222,7 +226,7 @@ namespace ObleZa.SilentHunter5
 			Hand(1, 0, -120);
 			Hand(1, 0, -120);
 			Hand(1, 0, 0);
-			Assert.Equal(new[] { true, true, false }, fired);
+			Assert.Equal(new[] { true, false, false }, fired);
 		}
 	}
 }
