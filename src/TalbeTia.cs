@@ -241,7 +241,7 @@ namespace ObleZa.SilentHunter5
 									// while it stays held. With delay 0 and isclick false, it fires
 									// on every poll while the button is held.
 									if(mbe.delayset==false){
-										mbe.delaytime = DateTime.Now.AddSeconds(Convert.ToDouble(mbe.delay));
+										mbe.delaytime = DateTime.Now.AddSeconds(mbe.delay);
 									}
 									mbe.delayset=true;
 									this.ermbdown=true; //right mouse button down
@@ -275,7 +275,7 @@ namespace ObleZa.SilentHunter5
 							if(mbe.mbe!=null){
 								if(this.mouseButtons[0]>0){
 									if(mbe.delayset==false){
-										mbe.delaytime = DateTime.Now.AddSeconds(Convert.ToDouble(mbe.delay));
+										mbe.delaytime = DateTime.Now.AddSeconds(mbe.delay);
 									}
 									mbe.delayset=true;
 									this.elmbdown = true; //left mouse button down
@@ -310,7 +310,7 @@ namespace ObleZa.SilentHunter5
                             {
 								if(this.mouseButtons[2]>0){
 									if(mbe.delayset==false){
-										mbe.delaytime = DateTime.Now.AddSeconds(Convert.ToDouble(mbe.delay));
+										mbe.delaytime = DateTime.Now.AddSeconds(mbe.delay);
 									}
 									mbe.delayset=true;
 									this.emmbdown = true; //middle mouse button down
